@@ -120,4 +120,22 @@ namespace Branelor.ValveControl.Annotations
         }
         #endregion
     }
+
+    /// <summary>
+    /// Marks an element whose value may be null, so code analysis asks for a null check.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property |
+                    AttributeTargets.Field | AttributeTargets.Delegate | AttributeTargets.Event)]
+    public sealed class CanBeNullAttribute : Attribute
+    {
+    }
+
+    /// <summary>
+    /// Marks an element whose value is never null.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property |
+                    AttributeTargets.Field | AttributeTargets.Delegate | AttributeTargets.Event)]
+    public sealed class NotNullAttribute : Attribute
+    {
+    }
 }

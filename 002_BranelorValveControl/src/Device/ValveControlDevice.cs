@@ -267,9 +267,9 @@ namespace Branelor.ValveControl.Device
                     // A port index with no matching config, such as the port-off index, gives
                     // null. The UI shows null as no digital input.
                     valve.DigitalInPort = GetPortForIndex(device.GetValveDigitalInPort(index));
-                    valve.State = device.IsValveOpen(index) ? enValveState.Open : enValveState.Close;
-                    valve.StateInAnalogMode = device.IsValveOpenInAnalogMode(index) ? enValveState.Open : enValveState.Close;
-                    valve.StateInDigitalMode = device.IsValveOpenInDigitalMode(index) ? enValveState.Open : enValveState.Close;
+                    valve.State = device.IsValveOpen(index) ? enValveState.Open : enValveState.Closed;
+                    valve.StateInAnalogMode = device.IsValveOpenInAnalogMode(index) ? enValveState.Open : enValveState.Closed;
+                    valve.StateInDigitalMode = device.IsValveOpenInDigitalMode(index) ? enValveState.Open : enValveState.Closed;
 
                     // Subscribed after the values are loaded. From now on, changes made in the UI
                     // are written to the device. If this method ran a second time, handlers would
@@ -865,7 +865,7 @@ namespace Branelor.ValveControl.Device
                 if (valve != null)
                 {
                     isUserAction = false;
-                    valve.StateInDigitalMode = (valveOpen ? enValveState.Open : enValveState.Close);
+                    valve.StateInDigitalMode = (valveOpen ? enValveState.Open : enValveState.Closed);
                     isUserAction = true;
                 }
                 return;
@@ -882,7 +882,7 @@ namespace Branelor.ValveControl.Device
                 if (valve != null)
                 {
                     isUserAction = false;
-                    valve.StateInAnalogMode = (valveOpen ? enValveState.Open : enValveState.Close);
+                    valve.StateInAnalogMode = (valveOpen ? enValveState.Open : enValveState.Closed);
                     isUserAction = true;
                 }
                 return;
@@ -980,7 +980,7 @@ namespace Branelor.ValveControl.Device
                 if (valve != null)
                 {
                     isUserAction = false;
-                    valve.State = valveOpen ? enValveState.Open : enValveState.Close;
+                    valve.State = valveOpen ? enValveState.Open : enValveState.Closed;
                     isUserAction = true;
                 }
                 return;
@@ -1312,7 +1312,7 @@ namespace Branelor.ValveControl.Device
                             entryTime = entryDuration;
                         }
 
-                        entry.ValveStates[valveIndex] = open ? enValveState.Open : enValveState.Close;
+                        entry.ValveStates[valveIndex] = open ? enValveState.Open : enValveState.Closed;
                     }
 
                     entry.Duration = entryTime;

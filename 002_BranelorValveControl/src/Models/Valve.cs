@@ -18,7 +18,7 @@ namespace Branelor.ValveControl.Models
 		private enValveState stateInAnalogMode;
 		private Voltage analogInLowerThreshold;
 		private Voltage analogInUpperThreshold;
-		private IDigInPort digitalInPort;
+		private IDigitalPort digitalInPort;
 		private bool digInInverted;
 		private int activeValue;
 
@@ -127,7 +127,7 @@ namespace Branelor.ValveControl.Models
 		/// Port this valve links its control to.
 		/// </summary>
 		[CanBeNull]
-		public IDigInPort DigitalInPort
+		public IDigitalPort DigitalInPort
 		{
 			get { return digitalInPort; }
 			set

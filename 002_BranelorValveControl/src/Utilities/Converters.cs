@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
@@ -229,6 +230,26 @@ namespace Branelor.ValveControl.Utilities
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+
+    public class ValveListIndexToLabelConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            // value is the Valves collection and the parameter a valve index; an index with no
+            // valve gives an empty label.
+            if (value is IList<Valve> valves && parameter is int index && index >= 0 && index < valves.Count)
+            {
+                return valves[index].Label;
+            }
+
+            return string.Empty;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
             throw new NotSupportedException();
         }
