@@ -38,6 +38,14 @@ namespace ValveControl
             }
         }
 
+        private void OnDismissError(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is MainWindowViewModel viewModel)
+            {
+                viewModel.ErrorViewModel.ClearError();
+            }
+        }
+
         public bool ShowUpdateDialog(WebUpdate update, UpdateInfo result)
         {
             return Dispatcher.Invoke(() => update.ShowDialogWithCheckResult(result, true, null));
