@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using Branelor.ValveControl.Models;
 
 namespace Branelor.ValveControl.Views
 {
@@ -11,6 +13,17 @@ namespace Branelor.ValveControl.Views
         public DigitalModeView()
         {
             this.InitializeComponent();
+        }
+
+        /// <summary>
+        /// Takes the valve of the clicked row off any digital input port.
+        /// </summary>
+        private void OnClearDigitalInPort(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.DataContext is Valve valve)
+            {
+                valve.DigitalInPort = null;
+            }
         }
     }
 }

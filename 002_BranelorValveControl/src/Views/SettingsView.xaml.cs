@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using Branelor.ValveControl.Models;
@@ -20,6 +21,17 @@ namespace Branelor.ValveControl.Views
         private void FilterNonTriggerPorts(object sender, FilterEventArgs e)
         {
             e.Accepted = e.Item is DigitalPortConfig s && s.Index > 0 && s.Index < 17;
+        }
+
+        /// <summary>
+        /// Takes the output port of the clicked row off any valve.
+        /// </summary>
+        private void OnClearValve(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.DataContext is DigitalPortConfig port)
+            {
+                port.Valve = null;
+            }
         }
     }
 }
