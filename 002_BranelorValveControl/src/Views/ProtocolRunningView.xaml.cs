@@ -86,6 +86,11 @@ namespace Branelor.ValveControl.Views
                     }
                 }
             }
+            else if (e.PropertyName == "ValveCount" && sender is ProtocolViewModel vm && vm.ValveCount != ValveColumns)
+            {
+                // A simulator's valve count can change with the protocol; the columns follow it.
+                Initialize(vm.ValveCount);
+            }
         }
 
         /// <summary>
