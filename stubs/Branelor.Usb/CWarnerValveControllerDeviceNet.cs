@@ -258,11 +258,14 @@ namespace Branelor.Usb
         }
 
         /// <summary>
-        /// The virtual controller keeps every write at once, so storing has nothing left to do.
+        /// The virtual controller keeps every write at once, so storing only needs a connection.
         /// </summary>
         public void StoreValveTable()
         {
-            _ = C;
+            if (!IsConnected())
+            {
+                throw new InvalidOperationException("Device not connected");
+            }
         }
         #endregion
 
