@@ -17,12 +17,6 @@ namespace ValveControl.Tests
             Assert.Equal(written, new Time(microseconds).ToString());
         }
 
-        [Fact]
-        public void ZeroTimeIsWrittenInSeconds()
-        {
-            Assert.Equal("0 s", Time.Zero.ToString());
-        }
-
         [Theory]
         [InlineData("0 s", "00:00", "00:00:00")]
         [InlineData("5500 ms", "00:05.5", "00:00:05.5")]

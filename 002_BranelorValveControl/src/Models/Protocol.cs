@@ -80,12 +80,11 @@ namespace Branelor.ValveControl.Models
 		}
 
 		/// <summary>
-		/// Protocol "Protocol" with one 10 s entry per valve; entry i opens valve i only.
+		/// A protocol (labelled "Protocol") with one 10 s entry per valve; entry i opens valve i only.
 		/// </summary>
 		public static Protocol CreateDefaultProtocol(int valveCount)
 		{
 			Protocol protocol = new Protocol(valveCount);
-			protocol.Label = "Protocol";
 			for (int i = 0; i < valveCount; i++)
 			{
 				ProtocolEntry entry = protocol.CreateAndAppendEntry();

@@ -122,7 +122,6 @@ namespace Branelor.ValveControl.Views
                 FrameworkElementFactory header = new FrameworkElementFactory(typeof(FocusingTextBox));
                 header.SetValue(TextBox.TextProperty, new Binding("Valves") { Source = DataContext, Converter = converter, ConverterParameter = i, Mode = BindingMode.OneWay });
                 header.SetValue(WidthProperty, 70.0);
-                header.SetValue(StyleProperty, FindResource("ValveLabelTextBox"));
                 header.SetValue(TagProperty, i);
                 header.AddHandler(LostFocusEvent, new RoutedEventHandler(OnValveLabelLostFocus));
 
@@ -131,7 +130,6 @@ namespace Branelor.ValveControl.Views
                 cell.SetValue(ValveButton.ValveStateProperty, new Binding($"States[{i}].State"));
                 cell.SetValue(ValveButton.CommandProperty, new Binding("CmdToggle"));
                 cell.SetValue(ValveButton.CommandParameterProperty, i);
-                cell.SetValue(StyleProperty, FindResource("ProtocolValve"));
 
                 DataGrid.Columns.Insert(i + 2, new DataGridTemplateColumn
                 {
