@@ -97,8 +97,19 @@ namespace Branelor.Usb
 
         public int GetValveManualState(ushort valve) => C.ManualState[valve];
 
+        /// <summary>
+        /// Opening a valve first closes the other open valves of its manual group.
+        /// </summary>
         public void SetValveManualState(ushort valve, int state)
         {
+            for (ushort other = 0; state == 1 && other < C.ManualState.Length; other++)
+            {
+                if (other != valve && C.ManualState[other] == 1 && C.ManualGroup[other] == C.ManualGroup[valve])
+                {
+                    SetValveManualState(other, 0);
+                }
+            }
+
             C.ManualState[valve] = state;
             GetValveManualStateEvent?.Invoke(valve, state);
             IsValveOpenEvent?.Invoke(valve, IsValveOpen(valve));

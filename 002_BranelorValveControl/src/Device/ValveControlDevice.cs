@@ -1366,8 +1366,8 @@ namespace Branelor.ValveControl.Device
             }
             try
             {
-                // Valve 0 stands for all valves. If the valves differ, the mode and active status
-                // are changed only when valve 0 differs.
+                // Valve 0 stands for all valves. If the valves differ, the mode is changed only
+                // when valve 0 differs.
                 bool changeMode = device.GetValveMode(0) != mode;
                 if (changeMode)
                 {
@@ -1379,13 +1379,13 @@ namespace Branelor.ValveControl.Device
                     }
                 }
 
-                int activeValue = device.GetValveActive(0);
-                // Any active value above zero counts as active. Example: an active value of 2 with
-                // active set to true makes no change.
-                bool changeActiveStatus = active != (activeValue > 0);
-                if (changeActiveStatus)
+                foreach (Models.Valve valve in valves)
                 {
-                    foreach (Models.Valve valve in valves)
+                    int activeValue = device.GetValveActive(GetInternalValveIndex(valve));
+                    // Any active value above zero counts as active. Example: an active value of 2 with
+                    // active set to true makes no change.
+                    bool changeActiveStatus = active != (activeValue > 0);
+                    if (changeActiveStatus)
                     {
                         // Active is written directly to the device and not through the model, so
                         // Valve.ActiveValue changes only when the device raises its callback.

@@ -116,9 +116,13 @@ namespace Branelor.ValveControl.ViewModels
             return CanPerformFirmwareUpdate;
         }
 
+        /// <summary>
+        /// The device's disconnect event swaps in the simulator (OnDeviceDisconnect), as it does
+        /// when the device is unplugged.
+        /// </summary>
         private void CmdDisconnectExecute(object obj)
         {
-            DisconnectInternal();
+            Device.Disconnect();
         }
 
         /// <summary>

@@ -284,21 +284,17 @@ namespace Branelor.ValveControl.ViewModels
             return;
 
         WvcValveModeEnumNet mode = (WvcValveModeEnumNet)Enum.Parse(typeof(WvcValveModeEnumNet), btnHeaderContent);
-        // Digital mode has no device-level activation to turn off. Deactivating it means closing
-        // every valve directly.
         if (mode == WvcValveModeEnumNet.Digital)
         {
-            // No Device mode changed in this case - just set all valves to CLOSED straight away.
+            // In digital mode all valves are also set to CLOSED straight away.
             foreach (Valve valve in this.DeviceConfigViewModel.Device.Valves)
             {
                 valve.State = enValveState.Closed;
             }
         }
-        else
-        {
-            // For any mode other than digital the mode is deactivated on the device.
-            DeviceConfigViewModel.Device.SetDeviceMode(mode, false);
-        }
+
+        // The mode is deactivated on the device.
+        DeviceConfigViewModel.Device.SetDeviceMode(mode, false);
         UpdatePropertiesForDeviceModeChange();
     }
 
@@ -340,6 +336,7 @@ namespace Branelor.ValveControl.ViewModels
                 this.ProtocolViewModel.EvtProtocolFinished -= OnProtocolFinished;
                 this.ProtocolViewModel.EvtProtocolError -= OnProtocolError;
                 this.ProtocolViewModel.EvtProtocolMessage -= OnProtocolMessage;
+                this.ProtocolViewModel.PropertyChanged -= OnProtocolViewModelPropertyChanged;
                 this.ProtocolViewModel.Dispose();
             }
             this.ProtocolViewModel = new ProtocolViewModel();
@@ -347,6 +344,7 @@ namespace Branelor.ValveControl.ViewModels
             this.ProtocolViewModel.EvtProtocolError += OnProtocolError;
             this.ProtocolViewModel.EvtProtocolFinished += OnProtocolFinished;
             this.ProtocolViewModel.EvtProtocolMessage += OnProtocolMessage;
+            this.ProtocolViewModel.PropertyChanged += OnProtocolViewModelPropertyChanged;
             OnChanged(nameof(ProtocolViewModel));
             
             this.DeviceConfigViewModel.EvtDeviceArrival += OnDeviceArrival;
@@ -386,6 +384,19 @@ namespace Branelor.ValveControl.ViewModels
 
             // Allow to change device selection again once the protocol has finished.
             this.DeviceConfigViewModel.CanDisconnect = true;
+        }
+
+        /// <summary>
+        /// ValveCount is raised when the protocol view model gets a device (connect, disconnect)
+        /// and when a simulator's valve count changes, which replaces its valves. The waterfall
+        /// follows the device's current valves.
+        /// </summary>
+        void OnProtocolViewModelPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(ProtocolViewModel.ValveCount))
+            {
+                this.WaterfallViewModel?.Initialize(this.DeviceConfigViewModel.Device.Valves);
+            }
         }
 
         void OnProtocolError(object sender, ErrorEventArgs e)
