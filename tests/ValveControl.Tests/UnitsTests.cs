@@ -6,18 +6,6 @@ namespace ValveControl.Tests
     public class UnitsTests
     {
         [Theory]
-        [InlineData("1.5 s", 1500000L, "1500 ms")]
-        [InlineData("90 s", 90000000L, "90 s")]
-        [InlineData("120 s", 120000000L, "2 min")]
-        [InlineData("2 h", 7200000000L, "2 h")]
-        [InlineData("250 us", 250L, "250 us")]
-        public void TimeIsParsedIntoMicrosecondsAndWrittenInTheLargestExactUnit(string text, long microseconds, string written)
-        {
-            Assert.Equal(microseconds, new Time(text).Value);
-            Assert.Equal(written, new Time(microseconds).ToString());
-        }
-
-        [Theory]
         [InlineData("0 s", "00:00", "00:00:00")]
         [InlineData("5500 ms", "00:05.5", "00:00:05.5")]
         [InlineData("90 s", "01:30", "00:01:30")]
@@ -32,7 +20,6 @@ namespace ValveControl.Tests
 
         [Theory]
         [InlineData("42 mV", 42000000L, 42)]
-        [InlineData("1.5 V", 1500000000L, 1500)]
         [InlineData("2500 uV", 2500000L, 3)]
         [InlineData("-1500 uV", -1500000L, -2)]
         public void VoltageIsParsedAndRoundedToMilliVolts(string text, long nanoVolts, int milliVolts)

@@ -384,6 +384,11 @@ namespace Branelor.ValveControl.ViewModels
 
             // Allow to change device selection again once the protocol has finished.
             this.DeviceConfigViewModel.CanDisconnect = true;
+
+            // The run leaves the valves off. They return to the Protocol mode that the tab set, so
+            // Play is enabled again.
+            DeviceMode = WvcValveModeEnumNet.Protocol;
+            UpdatePropertiesForDeviceModeChange();
         }
 
         /// <summary>

@@ -74,9 +74,8 @@ namespace Branelor.ValveControl.ViewModels
             get => durationValue;
             set
             {
-                // Zero is raised to 1 so a step never gets a zero length; negative values pass
-                // through unchanged.
-                if (value == 0)
+                // Values below 1 are raised to 1 so a step never gets a zero or negative length.
+                if (value < 1)
                 {
                     value = 1;
                 }

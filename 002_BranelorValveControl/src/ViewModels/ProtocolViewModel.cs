@@ -502,6 +502,8 @@ namespace Branelor.ValveControl.ViewModels
 				DisconnectEntry(e);
 			}
 			Entries.Clear();
+			history.Clear();
+			UpdateUndoRedoState();
 		}
 
 		private bool CmdNewProtocolCanExecute(object arg)
@@ -707,6 +709,7 @@ namespace Branelor.ValveControl.ViewModels
 				history.Undo();
 			}
 			UpdateUndoRedoState();
+			UpdateStartTime();
 		}
 
 		private bool CmdUndoCanExecute(object arg)
@@ -721,6 +724,7 @@ namespace Branelor.ValveControl.ViewModels
 				history.Redo();
 			}
 			UpdateUndoRedoState();
+			UpdateStartTime();
 		}
 
 		private bool CmdRedoCanExecute(object arg)
