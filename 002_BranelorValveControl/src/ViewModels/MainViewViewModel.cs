@@ -30,10 +30,11 @@ namespace Branelor.ValveControl.ViewModels
       get
       {
         // A protocol that is running or paused always reports Protocol, whatever Valve[0] holds.
-        // With no device or no valves the result also falls back to Protocol.
+        // With no device or no valves, or with the valves off as a run from the PC leaves them,
+        // the result also falls back to Protocol.
         return this.ProtocolViewModel?.IsProtocolRunningOrPaused == true   
             ? WvcValveModeEnumNet.Protocol
-            : ValveCount > 0 
+            : ValveCount > 0 && this.DeviceConfigViewModel.Device.Valves[0].ValveMode != WvcValveModeEnumNet.VALVE_OFF
               ? this.DeviceConfigViewModel.Device.Valves[0].ValveMode
               : WvcValveModeEnumNet.Protocol;
       }
@@ -385,9 +386,7 @@ namespace Branelor.ValveControl.ViewModels
             // Allow to change device selection again once the protocol has finished.
             this.DeviceConfigViewModel.CanDisconnect = true;
 
-            // The run leaves the valves off. They return to the Protocol mode that the tab set, so
-            // Play is enabled again.
-            DeviceMode = WvcValveModeEnumNet.Protocol;
+            // The run leaves the valves off, which reads as Protocol, so Play is enabled again.
             UpdatePropertiesForDeviceModeChange();
         }
 
