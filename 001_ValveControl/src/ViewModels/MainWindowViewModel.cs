@@ -86,13 +86,13 @@ namespace ValveControl.ViewModels
 
         private void CmdOpenWebsiteExecute(object obj)
         {
-            string path = GetDefaultBrowserPath();
             string webSiteUrl = "https://www.valve-partner.example/product/485";
             try
             {
+                string path = GetDefaultBrowserPath();
                 Process.Start(path, $"\"{webSiteUrl}\"");
             }
-            catch (WebException ex)
+            catch (Exception ex)
             {
                 EnqueueMessage("Error opening web page: " + ex.Message);
             }
@@ -154,13 +154,12 @@ namespace ValveControl.ViewModels
             // Check if the help file exists
             Branelor.Tools.ResultTuple fileExists = await Task.Run(() => CheckRemoteHelpExists(helpFileUrl));
 
-            // Default browser
-            string path = GetDefaultBrowserPath();
-
             if (fileExists.IsOK())
             {
                 try
                 {
+                    // Default browser
+                    string path = GetDefaultBrowserPath();
                     Process.Start(path, $"\"{helpFileUrl}\"");
                     return;
                 }
