@@ -35,7 +35,7 @@ namespace ValveControl.Tests
         public void WrittenProtocolReadsBackTheSame()
         {
             Protocol protocol = new Protocol(3) { Label = "Rinse and dry" };
-            protocol.ValveNames[0] = "Buffer";
+            protocol.ValveNames[0] = "Buffer, pH 7";
             protocol.ValveNames[2] = "Waste";
             ProtocolEntry first = protocol.CreateAndAppendEntry();
             first.Duration = new Time("1500 ms");
@@ -50,7 +50,7 @@ namespace ValveControl.Tests
 
             Assert.True(result.IsOK(), result.Message);
             Assert.Equal("Rinse and dry", read.Label);
-            Assert.Equal(new[] { "Buffer", "Valve 2", "Waste" }, read.ValveNames);
+            Assert.Equal(new[] { "Buffer, pH 7", "Valve 2", "Waste" }, read.ValveNames);
             Assert.Equal(2, read.Entries.Count);
             Assert.Equal(new Time("1500 ms"), read.Entries[0].Duration);
             Assert.Equal(new Time("2 min"), read.Entries[1].Duration);

@@ -1098,7 +1098,7 @@ namespace Branelor.ValveControl.Device
                     {
                         // Set while the update runs, so a USB disconnect caused by the device
                         // restarting can be recognized as expected. If DoFirmwareUpdate throws,
-                        // the flag is not cleared before the catch.
+                        // the catch clears the flag.
                         FirmwareUpdateInProgress = true;
                         var result = updateHandler.DoFirmwareUpdate(true);
                         FirmwareUpdateInProgress = false;
@@ -1109,6 +1109,7 @@ namespace Branelor.ValveControl.Device
             }
             catch (Exception e)
             {
+                FirmwareUpdateInProgress = false;
                 EvtDeviceError?.Invoke(this, new Models.ErrorEventArgs("Firmware update failed: " + e.Message, e.StackTrace));
             }
 
@@ -1256,12 +1257,12 @@ namespace Branelor.ValveControl.Device
 
                 device.SetCurrentEditTableNumber(internalMemoryIndex);
                 device.ClearTableName();
-                // Valve tables and the name are cleared, but nothing is stored. Whether the device
-                // keeps this state without a store call cannot be seen from this code.
+                // Valve tables and the name are cleared, then stored as on saving.
                 foreach (Models.Valve valve in valves)
                 {
                     device.ClearValveTable(GetInternalValveIndex(valve));
                 }
+                device.StoreValveTable();
 
 
             }

@@ -118,18 +118,24 @@ namespace Branelor.ValveControl.Device
                 {
                     var valveControlDevice = new ValveControlDevice(device, deviceToConnect);
 
-                    // After an update the method calls itself; if an update stays available on
-                    // every attempt this recurses without bound.
-                    if (valveControlDevice.IsFirmwareUpdateAvailable())
+                    // After an update the method calls itself once; the entry stays marked during
+                    // that call, so a device that still reports an update is not flashed again.
+                    if (entryPerformingFirmwareUpdate == null && valveControlDevice.IsFirmwareUpdateAvailable())
                     {
                         // Marks the entry so the arrival during the update is not reported as a
                         // new device.
                         entryPerformingFirmwareUpdate = dev;
-                        valveControlDevice.PerformFirmwareUpdate();
-                        entryPerformingFirmwareUpdate = null;
+                        try
+                        {
+                            valveControlDevice.PerformFirmwareUpdate();
 
-                        // connect again after successful update, ignore potential returned error
-                        return Connect(deviceToConnect);
+                            // connect again after the update, ignore potential returned error
+                            return Connect(deviceToConnect);
+                        }
+                        finally
+                        {
+                            entryPerformingFirmwareUpdate = null;
+                        }
                     }
 
                     return (ResultTuple.CreateOkTuple(), valveControlDevice);

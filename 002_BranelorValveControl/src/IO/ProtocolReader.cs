@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using Branelor.Tools;
 using Branelor.ValveControl.Models;
 using Branelor.ValveControl.Utilities;
+using Microsoft.VisualBasic.FileIO;
 
 namespace Branelor.ValveControl.IO
 {
@@ -167,7 +168,13 @@ namespace Branelor.ValveControl.IO
 
 				if (lineCount > 1 && line.StartsWith("Duration") && valvesFound && protocolNameFound)
 				{
-					string[] parts = line.Split(separator);
+					// Quoted names may hold the separator, as ProtocolWriter writes them.
+					string[] parts;
+					using (var parser = new TextFieldParser(new StringReader(line)) { HasFieldsEnclosedInQuotes = true, TrimWhiteSpace = false })
+					{
+						parser.SetDelimiters(separator.ToString());
+						parts = parser.ReadFields();
+					}
 					// Example: with 3 valves, "Duration [ms],A,B,C" splits into 4 parts.
 					if (parts.Length != protocol.ValveCount + 1)
 					{
@@ -212,10 +219,10 @@ namespace Branelor.ValveControl.IO
 		private static ResultTuple ReadProtocolEntries(IEnumerable<string> lines, Protocol protocol, int lineCount, char separator)
 		{
 			// Example: 2 valves with ',' gives "(\d+),([0-1]),([0-1])". Match is not anchored, so
-			// extra trailing text is allowed. Blank lines fail. The separator goes in unescaped.
+			// extra trailing text is allowed. Blank lines fail. The separator goes in escaped.
 			string regex = $@"(\d+)";
 			for (int i = 0; i < protocol.ValveCount; i++)
-				regex += $"{separator}([0-1])";
+				regex += $"{Regex.Escape(separator.ToString())}([0-1])";
 
 			foreach (string line in lines.Skip(lineCount))
 			{

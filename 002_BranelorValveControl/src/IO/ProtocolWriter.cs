@@ -62,7 +62,10 @@ namespace Branelor.ValveControl.IO
 			for (int i = 0; i < protocol.ValveCount; i++)
 			{
 				sb.Append(separator);
-				sb.Append(protocol.ValveNames[i]);
+				// A name holding the separator or a quote is quoted as in CSV, so the reader keeps it
+				// whole.
+				string name = protocol.ValveNames[i];
+				sb.Append(name.IndexOfAny(new[] { separator, '"' }) < 0 ? name : "\"" + name.Replace("\"", "\"\"") + "\"");
 			}
 
 			sb.Append(Environment.NewLine);

@@ -315,11 +315,11 @@ namespace Branelor.ValveControl.Models
 				}, true);
 
 				// Index, skip flags and CurrentTime are updated only after the synchronous
-				// dispatch, so the valves already match the new entry.
+				// dispatch, so the valves already match the new entry; listeners are told last.
 				currentIndex = index;
-				SignalStateChange();
 				UpdateCanSkip();
 				CurrentTime = Time.Zero;
+				SignalStateChange();
 			}
 			return ret;
 		}
@@ -431,12 +431,13 @@ namespace Branelor.ValveControl.Models
 				IsPaused = false;
 
 				// Example: a 10 s entry paused at 4 s resumes with a 6 s interval. With no time
-				// left it moves on to the next entry.
+				// left it ends the entry as the protocol timer would: the next entry starts, or
+				// after the last one the protocol finishes.
 				var timeLeft = protocol.Entries[currentIndex].Duration - CurrentTime;
 				if (timeLeft <= Time.Zero)
 				{
 					TickTimer.Start();
-					PrepareAndExecuteEntry(currentIndex + 1);
+					OnProtocolTimerTick(this, EventArgs.Empty);
 				}
 				else
 				{
@@ -551,7 +552,7 @@ namespace Branelor.ValveControl.Models
 			// Errors while closing valves on dispose are swallowed so that dispose never throws.
 			try
 			{
-				if (IsRunning)
+				if (IsRunning || IsPaused)
 				{
 					CloseAll();
 				}

@@ -127,12 +127,16 @@ namespace Branelor.ValveControl.ViewModels
 
         /// <summary>
         /// The valve count is read before disconnecting, so the replacement simulator keeps the
-        /// same number of valves.
+        /// same number of valves. The old device's handlers are detached, so it raises no more
+        /// events here.
         /// </summary>
         private void DisconnectInternal()
         {
             int valveCount = Device.Valves.Count;
             Device.Disconnect();
+            Device.EvtDeviceError -= OnDeviceError;
+            Device.EvtDisconnect -= OnDeviceDisconnect;
+            Device.EvtInitialization -= OnDeviceInitialization;
             Device = new SimulatorDevice(valveCount);
         }
 
@@ -190,6 +194,8 @@ namespace Branelor.ValveControl.ViewModels
 
             if (!InitializeDevice().IsOK())
             {
+                // Its disconnect event swaps in the simulator, as for a disconnect by the user.
+                Device.Disconnect();
                 CallOnInvalidDevice();
                 return;
             }
@@ -306,7 +312,7 @@ namespace Branelor.ValveControl.ViewModels
 
             EvtSelectedDeviceDisconnected?.Invoke(this, e);
 
-            CallOnChangedDevice();
+            CallOnInvalidDevice();
         }
 
         private void CallOnChangedDevice()

@@ -80,10 +80,9 @@ namespace Branelor.ValveControl.ViewModels
       {
         if (ValveCount > 0) // Device MUST be connected.
         {
-          // The comparison uses All(IsActive), while the getter uses Any. With some valves active,
-          // setting true still reaches SetDeviceMode, and setting false is skipped only when every
-          // valve is already active.
-          if (this.DeviceConfigViewModel.Device.Valves.All(x => x.IsActive) != value)
+          // SetDeviceMode is reached while any valve differs from the new value. With some valves
+          // active, both setting true and setting false reach it.
+          if (this.DeviceConfigViewModel.Device.Valves.Any(x => x.IsActive != value))
           {
             // Set all valves to the corresponding mode. Do not over write other modes ( MODE 0 means digital operation ).
             // This means protocol state also keeps the other valve DIGITAL states intact while activating control by protocol-engine.

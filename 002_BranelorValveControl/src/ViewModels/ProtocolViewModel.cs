@@ -1089,6 +1089,10 @@ namespace Branelor.ValveControl.ViewModels
 			if (Device != null)
 			{
 				Device.EvtDisconnect -= OnDeviceDisconnect;
+				foreach (Valve valve in Valves)
+				{
+					valve.PropertyChanged -= OnValvePropertyChanged;
+				}
 			}
 			Device = device;
 			OnChanged(nameof(ValveCount));

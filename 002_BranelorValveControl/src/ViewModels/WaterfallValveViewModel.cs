@@ -82,12 +82,13 @@ namespace Branelor.ValveControl.ViewModels
         }
 
         /// <summary>
-        /// newStateChanges is not cleared here, so changes pending since the last tick still get
-        /// part of the next tick.
+        /// Changes pending since the last tick are dropped with the history, so the next tick goes
+        /// to the fresh entry.
         /// </summary>
         public void Clear()
         {
             StateChanges.Clear();
+            newStateChanges.Clear();
             StateChanges.Add(new StateChangeViewModel(valve.State));
         }
     }

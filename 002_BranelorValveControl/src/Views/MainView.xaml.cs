@@ -339,7 +339,8 @@ namespace Branelor.ValveControl.Views
         }
         public void Dispose()
         {
-            this.connector.Dispose();
+            this.timer.Stop();
+            this.connector?.Dispose();
         }
     }
 }

@@ -233,12 +233,13 @@ namespace Branelor.ValveControl.Views
             double precisionScale = duration.Value / timeFactor / (width / this.TickMinDistance);
             double exponentFactor = Math.Pow(10, -Math.Floor(Math.Log10(precisionScale)));
             double magnitudeFactor = 1;
-            // The step is rounded up to 1, 2 or 5 times a power of ten. For a duration of 10 s
+            // The step is rounded up to 1, 2, 5 or 10 times a power of ten. For a duration of 10 s
             // with 1000000 as time factor, a length of 500 and a minimum distance of 50,
             // precisionScale is 1, exponentFactor is 1, magnitudeFactor stays 1 and the increment
             // is 1000000.
-            if (precisionScale * exponentFactor > 5) magnitudeFactor = 5;
-            else if (precisionScale * exponentFactor > 2) magnitudeFactor = 2;
+            if (precisionScale * exponentFactor > 5) magnitudeFactor = 10;
+            else if (precisionScale * exponentFactor > 2) magnitudeFactor = 5;
+            else if (precisionScale * exponentFactor > 1) magnitudeFactor = 2;
 
             return ((exponentFactor > 0 ? (magnitudeFactor / exponentFactor) : 1) * timeFactor);
         }
