@@ -371,17 +371,17 @@ namespace ValveControl.ViewModels
 
         private void ReadOutSoftwareInfo()
         {
-            Assembly assmebly = Assembly.GetEntryAssembly();
-            SoftwareName = assmebly.GetName().Name;
+            Assembly assembly = Assembly.GetEntryAssembly();
+            SoftwareName = assembly.GetName().Name;
 
             if (SoftwareName == "ValveControl")
             {
                 SoftwareName = "Valve Control";
             }
 
-            SoftwareVersion = assmebly.GetName().Version.ToString();
+            SoftwareVersion = assembly.GetName().Version.ToString();
 
-            foreach (var o in assmebly.GetCustomAttributes(false))
+            foreach (var o in assembly.GetCustomAttributes(false))
             {
                 switch (o)
                 {

@@ -44,7 +44,7 @@ namespace Branelor.ValveControl.Device
         /// Field initializers run before the constructor body, so this path is fixed at
         /// construction and is independent of firmwarePath set below.
         /// </summary>
-        private string iniFilePath = GetFirmwarePath();
+        private string iniFilePath = GetIniFilePath();
         private DeviceInfo info;
 
         /// <summary>
@@ -1047,7 +1047,7 @@ namespace Branelor.ValveControl.Device
             }
         }
 
-        private static string GetFirmwarePath()
+        private static string GetIniFilePath()
         {
             // the ini file is located in the Firmware directory beside the executable assembly
             return Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory) + @"\Firmware\BranelorUsbUpdate.ini";
@@ -1288,12 +1288,10 @@ namespace Branelor.ValveControl.Device
                 protocolOnDevice.Label = label;
 
                 ushort entryIndex = 0;
-                // Despite the name, the loop continues while this is true, so true means more
-                // entries may follow.
-                bool noMoreData = true;
+                bool moreData = true;
                 uint duration = 0;
                 bool open = false;
-                while (noMoreData)
+                while (moreData)
                 {
                     ProtocolEntry entry = protocolOnDevice.CreateEntry();
                     Time entryTime = Time.Zero;
@@ -1328,7 +1326,7 @@ namespace Branelor.ValveControl.Device
                     }
                     else
                     {
-                        noMoreData = false;
+                        moreData = false;
                     }
                 }
             }

@@ -66,13 +66,13 @@ namespace Branelor.ValveControl.IO
 			if (!string.IsNullOrEmpty(lastLine))
 			{
 				int commaCount = lastLine.Count(x => x == ',');
-				int colonCount = lastLine.Count(x => x == ';');
+				int semicolonCount = lastLine.Count(x => x == ';');
 				int tabCount = lastLine.Count(x => x == '\t');
 				// A tie or no clear majority falls back to comma.
-				if (colonCount > commaCount && colonCount > tabCount)
+				if (semicolonCount > commaCount && semicolonCount > tabCount)
 					return (';', false);
 
-				if (tabCount > commaCount && tabCount > colonCount)
+				if (tabCount > commaCount && tabCount > semicolonCount)
 					return ('\t', false);
 			}
 

@@ -81,9 +81,9 @@ namespace Branelor.ValveControl.ViewModels
 					protocolHandler.EvtTick -= OnProtocolTick;
 					protocolHandler.EvtProtocolFinished -= OnProtocolFinished;
 					protocolHandler.EvtProtocolStarted -= OnProtocolStarted;
-					if (protocolHandler is ProtocolHandler protocolHandler1)
+					if (protocolHandler is ProtocolHandler oldHandler)
 					{
-						protocolHandler1.Dispose();
+						oldHandler.Dispose();
 					}
 				}
 
@@ -1197,9 +1197,9 @@ namespace Branelor.ValveControl.ViewModels
 		private void CopyProtocol(Protocol protocol)
 		{
 			Label = protocol.Label;
-			foreach (ProtocolEntryViewModel cell in Entries)
+			foreach (ProtocolEntryViewModel oldEntry in Entries)
 			{
-				DisconnectEntry(cell);
+				DisconnectEntry(oldEntry);
 			}
 
 			Entries.Clear();
@@ -1252,9 +1252,9 @@ namespace Branelor.ValveControl.ViewModels
 		/// </summary>
 		private void UpdateStartTime()
 		{
-			Time hourTime = new Time(Entries.Sum(x => x.Duration.Value));
+			Time totalTime = new Time(Entries.Sum(x => x.Duration.Value));
 			bool showHours = false;
-			if (hourTime > new Time("1 h"))
+			if (totalTime > new Time("1 h"))
 			{
 				showHours = true;
 				StartTimeUnitString = "[hh:mm:ss]";

@@ -20,9 +20,9 @@ namespace Branelor.ValveControl.ViewModels
                 OnChanged(nameof(TotalDuration));
                 // Re-evaluating every valve with a zero tick only refreshes visibility for the new
                 // span without adding elapsed time.
-                foreach (var state in ValveStateChanges)
+                foreach (var valve in ValveStateChanges)
                 {
-                    state.Tick(Time.Zero, totalDuration);
+                    valve.Tick(Time.Zero, totalDuration);
                 }
             }
         }
@@ -252,17 +252,17 @@ namespace Branelor.ValveControl.ViewModels
         /// </summary>
         public void Clear()
         {
-            foreach (var valveStadte in ValveStateChanges)
+            foreach (var valve in ValveStateChanges)
             {
-                valveStadte.Clear();
+                valve.Clear();
             }
         }
 
         public void Tick(Time tick)
         {
-            foreach (var state in ValveStateChanges)
+            foreach (var valve in ValveStateChanges)
             {
-                state.Tick(tick, TotalDuration);
+                valve.Tick(tick, TotalDuration);
             }
         }
     }

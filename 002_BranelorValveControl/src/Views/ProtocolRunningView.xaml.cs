@@ -100,12 +100,12 @@ namespace Branelor.ValveControl.Views
         public void Initialize(int valveCount)
         {
             // Remove filling columns
-            for (int columnCount = DataGrid.Columns.Count - 2; columnCount > 0; columnCount--)
+            for (int columnIndex = DataGrid.Columns.Count - 2; columnIndex > 0; columnIndex--)
             {
                 // Columns between the first and the last are removed from the back, so earlier
                 // indices stay valid; the first and last columns always remain. With 6 columns,
                 // indices 4, 3, 2 and 1 are removed.
-                DataGrid.Columns.RemoveAt(columnCount);
+                DataGrid.Columns.RemoveAt(columnIndex);
             }
 
             // The header and cell bindings below use indices 0 to valveCount - 1, so the view

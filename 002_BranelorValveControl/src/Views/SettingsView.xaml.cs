@@ -20,7 +20,7 @@ namespace Branelor.ValveControl.Views
         /// </summary>
         private void FilterNonTriggerPorts(object sender, FilterEventArgs e)
         {
-            e.Accepted = e.Item is DigitalPortConfig s && s.Index > 0 && s.Index < 17;
+            e.Accepted = e.Item is DigitalPortConfig port && port.Index > 0 && port.Index < 17;
         }
 
         /// <summary>

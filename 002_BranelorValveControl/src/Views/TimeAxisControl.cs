@@ -162,16 +162,16 @@ namespace Branelor.ValveControl.Views
                 this.Ticks.Clear();
 
                 // Axis direction:
-                double height = this.IsVertical ? (this.ActualHeight - (this.Padding.Top + this.Padding.Bottom)) : (this.ActualWidth - (this.Padding.Left + this.Padding.Right));
+                double size = this.IsVertical ? (this.ActualHeight - (this.Padding.Top + this.Padding.Bottom)) : (this.ActualWidth - (this.Padding.Left + this.Padding.Right));
                 // Without room along the axis no ticks are made; this also keeps GetIncrement from
                 // dividing by a zero length.
-                if (height <= 0) return;
+                if (size <= 0) return;
 
                 Time start = this.Minimum;
                 Time end = this.Maximum;
 
                 // Calculation of the increments
-                long increment = Math.Max(1, (long)Math.Round(this.GetIncrement((end - start), height)));
+                long increment = Math.Max(1, (long)Math.Round(this.GetIncrement((end - start), size)));
 
                 // Calculation of the first and last tick position.
                 Time first = (this.Minimum.Value % increment == 0) ? this.Minimum : new Time(((this.Minimum.Value / increment) + 1) * increment);
@@ -218,7 +218,7 @@ namespace Branelor.ValveControl.Views
             }
         }
 
-        private double GetIncrement(Time duration, double width)
+        private double GetIncrement(Time duration, double size)
         {
             double timeFactor;
             // The time factor is the unit in which the nice step is chosen, based on which
@@ -230,7 +230,7 @@ namespace Branelor.ValveControl.Views
             else timeFactor = 3600000000.0;
 
             // Calculation of the number of axis segments.
-            double precisionScale = duration.Value / timeFactor / (width / this.TickMinDistance);
+            double precisionScale = duration.Value / timeFactor / (size / this.TickMinDistance);
             double exponentFactor = Math.Pow(10, -Math.Floor(Math.Log10(precisionScale)));
             double magnitudeFactor = 1;
             // The step is rounded up to 1, 2, 5 or 10 times a power of ten. For a duration of 10 s
