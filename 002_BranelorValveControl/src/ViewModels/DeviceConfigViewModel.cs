@@ -1,6 +1,5 @@
 using System;
 using System.Collections.ObjectModel;
-using System.IO.Ports;
 using System.Windows.Input;
 using Branelor.Tools;
 using Branelor.ValveControl.Device;
