@@ -152,7 +152,7 @@ namespace ValveControl.ViewModels
             string helpFileUrl = @"http://download.device-maker.example/download_data/software/Valve-Control/Valve%20Control%20System_Manual.pdf";
 
             // Check if the help file exists
-            Branelor.Tools.ResultTuple fileExists = await Task.Run(() => CheckRemoteHelpExists(helpFileUrl));
+            ResultTuple fileExists = await Task.Run(() => CheckRemoteHelpExists(helpFileUrl));
 
             if (fileExists.IsOK())
             {

@@ -383,8 +383,7 @@ namespace Branelor.ValveControl.Device
                 // flag is reset together with the assignment.
                 if (portConfig.Valve == null && valveIndex < Info.ValveOffIndex)
                 {
-                    int valveOffIndex = Info.ValveOffIndex;
-                    device.SetDigitalOutPortValve(digitalOutPort, (uint)valveOffIndex);
+                    device.SetDigitalOutPortValve(digitalOutPort, (uint)Info.ValveOffIndex);
                     device.SetDigitalOutPortInvert(digitalOutPort, false);
                 }
                 else if (portConfig.Valve != null && valveIndex != portConfig.Valve.Index)
@@ -479,7 +478,6 @@ namespace Branelor.ValveControl.Device
                         ex.StackTrace)
                     );
                 }
-                return;
             }
             );
         }
@@ -785,7 +783,6 @@ namespace Branelor.ValveControl.Device
                     valve.DigInInverted = isInverted;
                     isUserAction = true;
                 }
-                return;
             }
             );
         }
@@ -802,7 +799,6 @@ namespace Branelor.ValveControl.Device
                     portConfig.IsInverted = isInverted;
                     isUserAction = true;
                 }
-                return;
             }
             );
         }
@@ -821,7 +817,6 @@ namespace Branelor.ValveControl.Device
                     valve.DigitalInPort = port;
                     isUserAction = true;
                 }
-                return;
             }
             );
         }
@@ -847,7 +842,6 @@ namespace Branelor.ValveControl.Device
                     port.Valve = valve;
                     isUserAction = true;
                 }
-                return;
             }
             );
         }
@@ -868,7 +862,6 @@ namespace Branelor.ValveControl.Device
                     valve.StateInDigitalMode = (valveOpen ? enValveState.Open : enValveState.Closed);
                     isUserAction = true;
                 }
-                return;
             }
             );
         }
@@ -885,7 +878,6 @@ namespace Branelor.ValveControl.Device
                     valve.StateInAnalogMode = (valveOpen ? enValveState.Open : enValveState.Closed);
                     isUserAction = true;
                 }
-                return;
             }
             );
         }
@@ -902,7 +894,6 @@ namespace Branelor.ValveControl.Device
                     valve.ActiveValue = valveActive;
                     isUserAction = true;
                 }
-                return;
             }
             );
         }
@@ -919,7 +910,6 @@ namespace Branelor.ValveControl.Device
                     valve.ValveMode = valveMode;
                     isUserAction = true;
                 }
-                return;
             }
             );
         }
@@ -932,7 +922,6 @@ namespace Branelor.ValveControl.Device
                 // Analog voltage is shown only and is not bound back to a device write, so no
                 // guard is needed here.
                 CurrentAnalogVoltage = InternalUnitToVoltage(voltage);
-                return;
             }
             );
         }
@@ -949,7 +938,6 @@ namespace Branelor.ValveControl.Device
                     valve.AnalogInLowerThreshold = InternalUnitToVoltage(threshold);
                     isUserAction = true;
                 }
-                return;
             }
             );
         }
@@ -966,7 +954,6 @@ namespace Branelor.ValveControl.Device
                     valve.AnalogInUpperThreshold = InternalUnitToVoltage(threshold);
                     isUserAction = true;
                 }
-                return;
             }
             );
         }
@@ -983,7 +970,6 @@ namespace Branelor.ValveControl.Device
                     valve.State = valveOpen ? enValveState.Open : enValveState.Closed;
                     isUserAction = true;
                 }
-                return;
             }
             );
         }

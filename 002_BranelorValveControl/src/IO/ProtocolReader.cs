@@ -220,7 +220,7 @@ namespace Branelor.ValveControl.IO
 		{
 			// Example: 2 valves with ',' gives "(\d+),([0-1]),([0-1])". Match is not anchored, so
 			// extra trailing text is allowed. Blank lines fail. The separator goes in escaped.
-			string regex = $@"(\d+)";
+			string regex = @"(\d+)";
 			for (int i = 0; i < protocol.ValveCount; i++)
 				regex += $"{Regex.Escape(separator.ToString())}([0-1])";
 

@@ -58,7 +58,7 @@ namespace Branelor.ValveControl.IO
 			sb.AppendLine();
 
 			// The label text is matched by the reader only with StartsWith("Duration").
-			sb.Append($"Duration [ms]");
+			sb.Append("Duration [ms]");
 			for (int i = 0; i < protocol.ValveCount; i++)
 			{
 				sb.Append(separator);

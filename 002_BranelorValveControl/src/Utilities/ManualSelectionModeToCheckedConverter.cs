@@ -25,7 +25,7 @@ namespace Branelor.ValveControl.Utilities
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             if (value is bool)
-                return ((bool)value) == true ? enManualSelectionMode.Single : enManualSelectionMode.Multi;
+                return (bool)value ? enManualSelectionMode.Single : enManualSelectionMode.Multi;
 
             return enManualSelectionMode.Multi;
         }

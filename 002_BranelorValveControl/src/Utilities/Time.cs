@@ -3,8 +3,7 @@ using System;
 namespace Branelor.ValveControl.Utilities
 {
     /// <summary>
-    /// Duration stored as a long in microseconds, judging by the conversions to milliseconds and
-    /// ticks below. The display string is fixed at construction.
+    /// Duration stored as a long in microseconds. The display string is fixed at construction.
     /// </summary>
     [Serializable]
     public class Time : IComparable<Time>

@@ -26,7 +26,7 @@ namespace Branelor.ValveControl.Utilities
 
         #endregion
 
-        #region pblic methods
+        #region public methods
 
         public void Undo()
         {

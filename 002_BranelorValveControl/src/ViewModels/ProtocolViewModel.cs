@@ -259,7 +259,7 @@ namespace Branelor.ValveControl.ViewModels
 		}
 		/// <summary>
 		/// This is a narrower case of IsProtocolRunningOnDevice: it is true only when a logic valve
-		/// reports an ActiveValue of exactly 2.
+		/// reports an ActiveValue of exactly Finished.
 		/// </summary>
 		public bool IsProtocolPausedOnDeviceWithClosedValves
 		{
@@ -267,7 +267,7 @@ namespace Branelor.ValveControl.ViewModels
 			{
 				if (!IsInvalidDevice)
 				{
-					return Device.Valves.Any(x => x.ValveMode == Usb.WvcValveModeEnumNet.Logic && x.ActiveValue == 2);
+					return Device.Valves.Any(x => x.ValveMode == Usb.WvcValveModeEnumNet.Logic && x.ActiveValue == (int)enValveProtocolState.Finished);
 				}
 
 				return false;

@@ -29,7 +29,7 @@ namespace Branelor.ValveControl.Views
 
             // The timer runs at Background priority on this view's dispatcher, so ticks arrive on
             // the UI thread after input and rendering work.
-            this.timer = new System.Windows.Threading.DispatcherTimer(TimeSpan.FromMilliseconds((double)tick.AsMilliseconds()), DispatcherPriority.Background, new EventHandler(this.OnTimerTick), this.Dispatcher);
+            this.timer = new DispatcherTimer(TimeSpan.FromMilliseconds(tick.AsMilliseconds()), DispatcherPriority.Background, new EventHandler(this.OnTimerTick), this.Dispatcher);
 
             if (DataContext is MainViewViewModel viewModel)
             {

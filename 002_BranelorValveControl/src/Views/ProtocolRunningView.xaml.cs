@@ -196,11 +196,8 @@ namespace Branelor.ValveControl.Views
                 ProtocolViewModel pvm = this.DataContext as ProtocolViewModel;
                 if (pvm != null)
                 {
-                    object tagElement = textbox.Tag;
-                    int index;
-                    if (tagElement is int)
-                    {                       
-                        index = (int)tagElement;
+                    if (textbox.Tag is int index)
+                    {
                         // An index outside the current Valves list is ignored, which covers
                         // headers left over from an earlier valve count.
                         if (pvm.Valves.Count > index && index >= 0)
